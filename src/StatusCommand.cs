@@ -73,7 +73,8 @@ public class StatusCommand : Command<StatusCommand.Settings>
                 AddRowWithFallback(table, configService, "BitBucket", settings.Project);
                 
                 // AI Model special handling
-                var effectiveAi = configService.GetIntegrationConfig("OpenAI", settings.Project);
+                var activeProvider = configService.GetAppSetting("ai.active_provider", settings.Project)?.Value ?? "";
+                var effectiveAi = configService.GetIntegrationConfig(activeProvider, settings.Project);
                 if (effectiveAi != null)
                 {
                     var aiProvider = configService.GetAppSetting("ai.provider.display", settings.Project)?.Value ?? "OpenAI Compatible";
@@ -115,9 +116,10 @@ public class StatusCommand : Command<StatusCommand.Settings>
             AddRow(table, configs, "GitLab");
             AddRow(table, configs, "BitBucket");
 
-            // Only the first "OpenAI" config is shown, even if several projects have one, while
-            // the other providers show a row per config.
-            var aiConfig = configs.FirstOrDefault(c => c.Provider == "OpenAI");
+            // Only the config of the active provider is shown, while the other providers show a
+            // row per config.
+            var activeProvider = db.AppSettings.FirstOrDefault(s => s.Key == "ai.active_provider")?.Value;
+            var aiConfig = configs.FirstOrDefault(c => c.Provider == activeProvider);
             if (aiConfig != null)
             {
                 // This reads the first "ai.provider.display" setting with no project filter, so a

@@ -257,7 +257,7 @@ public class ModelUseCommand : Command<ModelUseCommand.Settings>
 
         // Configs for these providers are skipped here; every other stored provider counts as an
         // AI model.
-        var nonAiServices = new[] { "Jira", "Linear", "Slack", "Email" };
+        var nonAiServices = new[] { "Jira", "Linear", "Slack", "Email", "Teams", "GoogleChat", "GitHub", "GitLab", "BitBucket" };
         var configs = db.IntegrationConfigs
             .AsEnumerable() // Switch to client-side evaluation to avoid SQL translation issues
             .Where(c => !nonAiServices.Contains(c.Provider))
@@ -266,7 +266,7 @@ public class ModelUseCommand : Command<ModelUseCommand.Settings>
         if (!configs.Any())
         {
             AnsiConsole.MarkupLine("[red]No AI models configured yet.[/]");
-            AnsiConsole.MarkupLine("Run [green]ixbenix connect model[/] first.");
+            AnsiConsole.MarkupLine("Run [green]ixbenix model add[/] first.");
             return 1;
         }
 

@@ -102,6 +102,8 @@ internal class Program
                 meeting.SetDescription("Manage meeting transcripts");
                 meeting.AddCommand<ImportMeetingCommand>("import")
                     .WithDescription("Import a meeting transcript from a file");
+                meeting.AddCommand<StartMeetingCommand>("start")
+                    .WithDescription("Record a meeting from the microphone and transcribe it");
             });
 
             // Connect commands

@@ -1,0 +1,9 @@
+/// <summary>
+/// Placeholder: no routes yet.
+/// </summary>
+static class GitLabApi
+{
+    public static void Map(WebApplication app)
+    {
+    }
+}

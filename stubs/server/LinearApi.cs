@@ -1,0 +1,9 @@
+/// <summary>
+/// Placeholder: no routes yet.
+/// </summary>
+static class LinearApi
+{
+    public static void Map(WebApplication app)
+    {
+    }
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// Placeholder: no routes yet.
+/// </summary>
+static class MicrosoftApi
+{
+    public static void Map(WebApplication app)
+    {
+    }
+}

@@ -1,0 +1,11 @@
+#!/usr/bin/env bash
+# Installs what the tests need on a fresh machine, then builds and runs every test; the tests start
+# the stand-ins in stubs/ themselves.
+set -e
+cd "$(dirname "$0")/.."
+packages="git curl"
+missing=$(for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
+if [ -n "$missing" ]; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null
+fi
+dotnet test tests/Ixbenix.Tests
