@@ -1,0 +1,27 @@
+using Ixbenix.Core.Entities;
+using Ixbenix.Infrastructure.Persistence;
+
+namespace Ixbenix.Infrastructure.Services;
+
+/// <summary>
+/// Stores a synced ticket, updating the one of the same source and id when it was synced before.
+/// </summary>
+internal static class TicketStore
+{
+    public static async Task<Ticket> SaveAsync(IxbenixDbContext db, string source, string externalId,
+        string? title, string? description, string? status)
+    {
+        var ticket = db.Tickets.FirstOrDefault(t => t.Source == source && t.ExternalId == externalId);
+        if (ticket == null)
+        {
+            ticket = new Ticket { Source = source, ExternalId = externalId };
+            db.Tickets.Add(ticket);
+        }
+        ticket.Title = title ?? string.Empty;
+        ticket.Description = description ?? string.Empty;
+        ticket.Status = status ?? string.Empty;
+        ticket.LastSyncedAt = DateTime.Now;
+        await db.SaveChangesAsync();
+        return ticket;
+    }
+}
