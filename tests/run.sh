@@ -3,7 +3,7 @@
 # the stand-ins in stubs/ themselves.
 set -e
 cd "$(dirname "$0")/.."
-packages="git curl"
+packages="git curl pulseaudio pulseaudio-utils pocketsphinx pocketsphinx-en-us espeak-ng"
 missing=$(for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null
