@@ -15,6 +15,8 @@ namespace Ixbenix.Tests;
 /// </summary>
 public sealed class Cli : IDisposable
 {
+    private static readonly string? OriginalHome = Environment.GetEnvironmentVariable("HOME");
+
     public string Home { get; } = Directory.CreateTempSubdirectory("ixbenix-home-").FullName;
 
     public Cli()
@@ -58,7 +60,9 @@ public sealed class Cli : IDisposable
     {
         if (Listening(11434)) return;
         var script = Path.Combine(RepoRoot, "stubs", "start-server.sh");
-        using var start = Process.Start("bash", script)!;
+        var info = new ProcessStartInfo("bash", script);
+        info.Environment["HOME"] = OriginalHome;
+        using var start = Process.Start(info)!;
         start.WaitForExit();
         if (!Listening(11434)) throw new InvalidOperationException("The stub server did not start.");
     }
