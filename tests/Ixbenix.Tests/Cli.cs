@@ -15,7 +15,12 @@ namespace Ixbenix.Tests;
 /// </summary>
 public sealed class Cli : IDisposable
 {
-    private static readonly string? OriginalHome = Environment.GetEnvironmentVariable("HOME");
+    private static readonly string? OriginalHome;
+
+    /// <summary>
+    /// Runs before the first Cli changes HOME, so the stub server is built with the user's own.
+    /// </summary>
+    static Cli() => OriginalHome = Environment.GetEnvironmentVariable("HOME");
 
     public string Home { get; } = Directory.CreateTempSubdirectory("ixbenix-home-").FullName;
 
