@@ -15,6 +15,13 @@ namespace Ixbenix.Tests;
 /// </summary>
 public sealed class Cli : IDisposable
 {
+    private static readonly string? OriginalHome;
+
+    /// <summary>
+    /// Runs before the first Cli changes HOME, so the stub server is built with the user's own.
+    /// </summary>
+    static Cli() => OriginalHome = Environment.GetEnvironmentVariable("HOME");
+
     public string Home { get; } = Directory.CreateTempSubdirectory("ixbenix-home-").FullName;
 
     public Cli()
@@ -58,7 +65,9 @@ public sealed class Cli : IDisposable
     {
         if (Listening(11434)) return;
         var script = Path.Combine(RepoRoot, "stubs", "start-server.sh");
-        using var start = Process.Start("bash", script)!;
+        var info = new ProcessStartInfo("bash", script);
+        info.Environment["HOME"] = OriginalHome;
+        using var start = Process.Start(info)!;
         start.WaitForExit();
         if (!Listening(11434)) throw new InvalidOperationException("The stub server did not start.");
     }
