@@ -1,17 +1,19 @@
+using Microsoft.EntityFrameworkCore;
 using Ixbenix.Core.Entities;
 using Ixbenix.Infrastructure.Persistence;
 
 namespace Ixbenix.Infrastructure.Services;
 
 /// <summary>
-/// Stores a synced ticket, updating the one of the same source and id when it was synced before.
+/// Stores a synced ticket, updating the one of the same source and id when it was synced before
+/// (with the context already stored for it).
 /// </summary>
 internal static class TicketStore
 {
     public static async Task<Ticket> SaveAsync(IxbenixDbContext db, string source, string externalId,
         string? title, string? description, string? status)
     {
-        var ticket = db.Tickets.FirstOrDefault(t => t.Source == source && t.ExternalId == externalId);
+        var ticket = db.Tickets.Include(t => t.ContextItems).FirstOrDefault(t => t.Source == source && t.ExternalId == externalId);
         if (ticket == null)
         {
             ticket = new Ticket { Source = source, ExternalId = externalId };
