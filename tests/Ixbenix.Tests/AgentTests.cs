@@ -70,7 +70,7 @@ public class AgentTests
     /// Runs `model add` the way Cli.Run does, picking Ollama and its second listed model with the
     /// arrow keys and keeping the default base URL.
     /// </summary>
-    private static (int Code, string Output) AddOllama(Cli cli)
+    internal static (int Code, string Output) AddOllama(Cli cli)
     {
         Cli.EnsureStubServer();
         var console = new TestConsole().Interactive().Width(200);
@@ -85,7 +85,7 @@ public class AgentTests
     /// <summary>
     /// A new git repository (no commits yet) inside the test's home.
     /// </summary>
-    private static string Repo(Cli cli)
+    internal static string Repo(Cli cli)
     {
         var repo = Directory.CreateDirectory(Path.Combine(cli.Home, "repo")).FullName;
         Git(repo, "init -q -b main");

@@ -72,6 +72,20 @@ public class MeetingTests
         var (code, output) = cli.Run("do PROJ-1", "n");
         Assert.Equal(0, code);
         Assert.Contains("Relevant meeting snippets: 1", output);
+
+        // Saving the path must not store the snippets with the ticket: each reaches the agent once.
+        AgentTests.AddOllama(cli);
+        cli.Run("config set access.approve true");
+        var repo = AgentTests.Repo(cli);
+        var notesFile = Path.Combine(repo, "NOTES.md");
+        foreach (var answers in new[] { new[] { "y", repo, "y" }, new[] { "y", "" } })
+        {
+            File.Delete(notesFile);
+            Assert.Equal(0, cli.Run("do PROJ-1", answers).Code);
+            Assert.Single(File.ReadAllText(notesFile).Split("PROJ-1 needs a retry.").Skip(1));
+        }
+        using var db = cli.Db();
+        Assert.DoesNotContain(db.ContextItems, c => c.Source == "Meeting");
     }
 
     [Fact]

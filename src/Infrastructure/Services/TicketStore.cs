@@ -6,7 +6,8 @@ namespace Ixbenix.Infrastructure.Services;
 
 /// <summary>
 /// Stores a synced ticket, updating the one of the same source and id when it was synced before
-/// (with the context already stored for it).
+/// (with the context already stored for it). The ticket is returned untracked, so context a caller
+/// adds to it only in memory (meeting snippets) is never stored.
 /// </summary>
 internal static class TicketStore
 {
@@ -24,6 +25,7 @@ internal static class TicketStore
         ticket.Status = status ?? string.Empty;
         ticket.LastSyncedAt = DateTime.Now;
         await db.SaveChangesAsync();
+        db.Entry(ticket).State = EntityState.Detached;
         return ticket;
     }
 }
