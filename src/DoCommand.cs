@@ -150,7 +150,7 @@ public class DoCommand : AsyncCommand<DoCommand.Settings>
                         }
                         catch (Exception ex)
                         {
-                            ctx.Status($"Email sync warning: {ex.Message}");
+                            ctx.Status($"Email sync warning: {Markup.Escape(ex.Message)}");
                             await Task.Delay(1000);
                         }
                     }
@@ -166,7 +166,7 @@ public class DoCommand : AsyncCommand<DoCommand.Settings>
                         }
                         catch (Exception ex)
                         {
-                            ctx.Status($"Slack sync warning: {ex.Message}");
+                            ctx.Status($"Slack sync warning: {Markup.Escape(ex.Message)}");
                             await Task.Delay(1000);
                         }
                     }
@@ -182,7 +182,7 @@ public class DoCommand : AsyncCommand<DoCommand.Settings>
                         }
                         catch (Exception ex)
                         {
-                            ctx.Status($"Teams sync warning: {ex.Message}");
+                            ctx.Status($"Teams sync warning: {Markup.Escape(ex.Message)}");
                             await Task.Delay(1000);
                         }
                     }
@@ -198,7 +198,7 @@ public class DoCommand : AsyncCommand<DoCommand.Settings>
                         }
                         catch (Exception ex)
                         {
-                            ctx.Status($"Google Chat sync warning: {ex.Message}");
+                            ctx.Status($"Google Chat sync warning: {Markup.Escape(ex.Message)}");
                             await Task.Delay(1000);
                         }
                     }

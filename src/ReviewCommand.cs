@@ -79,7 +79,7 @@ public class ReviewCommand : AsyncCommand<ReviewCommand.Settings>
         }
         catch (Exception ex)
         {
-            AnsiConsole.MarkupLine($"[red]Error fetching comments: {ex.Message}[/]");
+            AnsiConsole.MarkupLine($"[red]Error fetching comments: {Markup.Escape(ex.Message)}[/]");
             return 1;
         }
 

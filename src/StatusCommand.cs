@@ -24,7 +24,7 @@ public class StatusCommand : Command<StatusCommand.Settings>
         if (!string.IsNullOrWhiteSpace(settings.Project))
         {
             // For project-specific status, we want to show fallback status (project then global)
-            AnsiConsole.MarkupLine($"[dim]Status for project: [blue]{settings.Project}[/][/]\n");
+            AnsiConsole.MarkupLine($"[dim]Status for project: [blue]{Markup.Escape(settings.Project)}[/][/]\n");
         }
         else
         {
@@ -92,7 +92,7 @@ public class StatusCommand : Command<StatusCommand.Settings>
             }
             else
             {
-                AnsiConsole.MarkupLine($"[yellow]Project '[blue]{settings.Project}[/]' not found.[/]");
+                AnsiConsole.MarkupLine($"[yellow]Project '[blue]{Markup.Escape(settings.Project)}[/]' not found.[/]");
                 return 1;
             }
         }

@@ -42,7 +42,7 @@ public class ConfigSetCommand : Command<ConfigSetCommand.Settings>
         // typed.
         if (settings.Key == "repo.path" && !System.IO.Directory.Exists(settings.Value))
         {
-            AnsiConsole.MarkupLine($"[red]Warning: The directory '{settings.Value}' does not exist locally.[/]");
+            AnsiConsole.MarkupLine($"[red]Warning: The directory '{Markup.Escape(settings.Value)}' does not exist locally.[/]");
             if (!AnsiConsole.Confirm("Do you want to save it anyway?", true))
             {
                 return 1;
@@ -57,7 +57,7 @@ public class ConfigSetCommand : Command<ConfigSetCommand.Settings>
             var normalized = settings.Value.ToLower();
             if (!validValues.Contains(normalized))
             {
-                AnsiConsole.MarkupLine($"[red]Error: Invalid git hosting provider '{settings.Value}'.[/]");
+                AnsiConsole.MarkupLine($"[red]Error: Invalid git hosting provider '{Markup.Escape(settings.Value)}'.[/]");
                 AnsiConsole.MarkupLine("[yellow]Valid values are: github, gitlab, bitbucket[/]");
                 return 1;
             }
@@ -72,7 +72,7 @@ public class ConfigSetCommand : Command<ConfigSetCommand.Settings>
             var normalized = settings.Value.ToLower();
             if (!validBool.Contains(normalized))
             {
-                AnsiConsole.MarkupLine($"[red]Error: Invalid value '{settings.Value}' for access.approve.[/]");
+                AnsiConsole.MarkupLine($"[red]Error: Invalid value '{Markup.Escape(settings.Value)}' for access.approve.[/]");
                 AnsiConsole.MarkupLine("[yellow]Valid values are: true, false[/]");
                 return 1;
             }
@@ -83,7 +83,7 @@ public class ConfigSetCommand : Command<ConfigSetCommand.Settings>
         configService.SaveAppSetting(settings.Key, settings.Value, settings.Project);
         AnsiConsole.MarkupLine("[green]Configuration saved:[/]");
         AnsiConsole.MarkupLine($"Key: [blue]{settings.Key}[/]");
-        AnsiConsole.MarkupLine($"Value: {settings.Value}");
+        AnsiConsole.MarkupLine($"Value: {Markup.Escape(settings.Value)}");
         if (!string.IsNullOrWhiteSpace(settings.Project))
         {
             AnsiConsole.MarkupLine($"Project: [blue]{settings.Project}[/]");

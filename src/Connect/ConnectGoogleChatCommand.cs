@@ -39,12 +39,11 @@ public class ConnectGoogleChatCommand : AsyncCommand<ConnectGoogleChatCommand.Se
         }
         catch (Exception ex)
         {
-            // Messages from the exception are inserted into markup unescaped; square brackets in
-            // them would be read as markup.
-            AnsiConsole.MarkupLine($"[red]Error reading file: {ex.Message}[/]");
+            AnsiConsole.MarkupLine($"[red]Error reading file: {Markup.Escape(ex.Message)}[/]");
             return 1;
         }
 
+        var success = false;
         await AnsiConsole.Status()
             .Spinner(Spinner.Known.Dots)
             .StartAsync("Testing Google Chat connection...", async ctx =>
@@ -52,7 +51,8 @@ public class ConnectGoogleChatCommand : AsyncCommand<ConnectGoogleChatCommand.Se
                 using var db = new IxbenixDbContext();
                 var googleChatService = new GoogleChatService(db);
 
-                if (await googleChatService.TestConnectionAsync(serviceAccountJson))
+                success = await googleChatService.TestConnectionAsync(serviceAccountJson);
+                if (success)
                 {
                     // The null project means this link is always global.
                     await googleChatService.SaveConfigurationAsync(serviceAccountJson, null);
@@ -68,7 +68,6 @@ public class ConnectGoogleChatCommand : AsyncCommand<ConnectGoogleChatCommand.Se
                 }
             });
 
-        // Returns 0 even when the connection test fails; only a file read error gives 1.
-        return 0;
+        return success ? 0 : 1;
     }
 }

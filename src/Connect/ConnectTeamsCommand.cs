@@ -48,6 +48,7 @@ public class ConnectTeamsCommand : AsyncCommand<ConnectTeamsCommand.Settings>
                 .Secret()
                 .Validate(secret => !string.IsNullOrWhiteSpace(secret) ? ValidationResult.Success() : ValidationResult.Error("[red]Client Secret cannot be empty![/]")));
 
+        var success = false;
         await AnsiConsole.Status()
             .Spinner(Spinner.Known.Dots)
             .StartAsync("Testing Microsoft Teams connection...", async ctx =>
@@ -58,7 +59,7 @@ public class ConnectTeamsCommand : AsyncCommand<ConnectTeamsCommand.Settings>
                 TeamsService teamsService;
 
                 teamsService = new TeamsService(db);
-                var success = await teamsService.TestConnectionAsync(tenantId, clientId, clientSecret);
+                success = await teamsService.TestConnectionAsync(tenantId, clientId, clientSecret);
 
                 if (success)
                 {
@@ -77,8 +78,6 @@ public class ConnectTeamsCommand : AsyncCommand<ConnectTeamsCommand.Settings>
                 }
             });
 
-        // Returns 0 even when the connection test fails, so scripts cannot tell success from
-        // failure by exit code.
-        return 0;
+        return success ? 0 : 1;
     }
 }

@@ -128,7 +128,7 @@ public class ModelAddCommand : AsyncCommand<ModelAddCommand.Settings>
                 catch (Exception ex)
                 {
                     // Fallback handled below
-                    ctx.Status($"[yellow]Warning: Could not fetch models ({ex.Message})[/]");
+                    ctx.Status($"[yellow]Warning: Could not fetch models ({Markup.Escape(ex.Message)})[/]");
                 }
             });
 
@@ -278,7 +278,7 @@ public class ModelUseCommand : Command<ModelUseCommand.Settings>
             var matched = configs.FirstOrDefault(c => c.Provider.Equals(settings.ProviderName, StringComparison.OrdinalIgnoreCase));
             if (matched == null)
             {
-                AnsiConsole.MarkupLine($"[red]Provider '{settings.ProviderName}' not found.[/]");
+                AnsiConsole.MarkupLine($"[red]Provider '{Markup.Escape(settings.ProviderName)}' not found.[/]");
                 return 1;
             }
             selectedProvider = matched.Provider;
@@ -292,14 +292,16 @@ public class ModelUseCommand : Command<ModelUseCommand.Settings>
                 .Title("Select the [green]Active AI Model[/]:")
                 .PageSize(10);
 
+            var labels = new Dictionary<string, string>();
             foreach (var config in configs)
             {
                 var label = $"{config.Provider} [grey]({config.Username})[/]";
                 if (config.Provider == currentActive) label += " [green]*[/]";
-                // The choice added is the bare provider name; the label built above is not what
-                // the prompt shows.
+                // The prompt shows the label and returns the bare provider name.
+                labels[config.Provider] = label;
                 selectionPrompt.AddChoice(config.Provider);
             }
+            selectionPrompt.UseConverter(provider => labels[provider]);
 
             selectedProvider = AnsiConsole.Prompt(selectionPrompt);
         }

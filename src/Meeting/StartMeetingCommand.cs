@@ -34,6 +34,7 @@ public class StartMeetingCommand : AsyncCommand<StartMeetingCommand.Settings>
                 var selectedMic = AnsiConsole.Prompt(
                     new SelectionPrompt<string>()
                         .Title("Select [green]Microphone[/] (Input):")
+                        .UseConverter(Markup.Escape)
                         .AddChoices(availableMics));
                 
                 // The device index is taken from the text before the first ':' in the choice
@@ -42,7 +43,7 @@ public class StartMeetingCommand : AsyncCommand<StartMeetingCommand.Settings>
             }
             // This indexes the list by device number, which assumes the device numbers match their
             // positions in the list.
-            AnsiConsole.MarkupLine($"Microphone: [green]{availableMics[selectedMicIndex]}[/]");
+            AnsiConsole.MarkupLine($"Microphone: [green]{Markup.Escape(availableMics[selectedMicIndex])}[/]");
         }
         else
         {
@@ -62,11 +63,12 @@ public class StartMeetingCommand : AsyncCommand<StartMeetingCommand.Settings>
                     var selectedSpeaker = AnsiConsole.Prompt(
                         new SelectionPrompt<string>()
                             .Title("Select [green]Speakers[/] to capture (Output):")
+                            .UseConverter(Markup.Escape)
                             .AddChoices(availableSpeakers));
 
                     selectedSpeakerIndex = int.Parse(selectedSpeaker.Split(':')[0]);
                 }
-                AnsiConsole.MarkupLine($"System Audio: [green]{availableSpeakers[selectedSpeakerIndex]}[/]");
+                AnsiConsole.MarkupLine($"System Audio: [green]{Markup.Escape(availableSpeakers[selectedSpeakerIndex])}[/]");
             }
             else
             {

@@ -23,6 +23,7 @@ public class StorageTests
         using var cli = new Cli();
         Assert.Equal(0, cli.Run($"config set repo.path {cli.Home} --project P").Code);
         Assert.Equal(0, cli.Run("config set access.approve TRUE").Code);
+        Assert.Contains("Value: [a,b]", cli.Run("config set list.key [a,b]").Output);
         Assert.Equal(1, cli.Run("config set git.hosting svn").Code);
         Assert.Equal(1, cli.Run("config set repo.path /no/such/dir", "n").Code);
         var (_, list) = cli.Run("config list --project P");
