@@ -29,8 +29,8 @@ public class ConfigSetCommand : Command<ConfigSetCommand.Settings>
 
     public override int Execute(CommandContext context, Settings settings, CancellationToken cancelToken)
     {
-        using var _db = new IxbenixDbContext();
-        var configService = new ProjectConfigService(_db);
+        using var db = new IxbenixDbContext();
+        var configService = new ProjectConfigService(db);
         
         if (!string.IsNullOrWhiteSpace(settings.Project))
         {

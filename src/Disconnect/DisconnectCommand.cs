@@ -25,7 +25,7 @@ public class DisconnectCommand : Command<DisconnectCommand.Settings>
 
     public override int Execute(CommandContext context, Settings settings, CancellationToken cancelToken)
     {
-        using var context_db = new IxbenixDbContext();
+        using var db = new IxbenixDbContext();
         // Maps user input case-insensitively to the stored provider name, e.g. "GITHUB" becomes
         // "GitHub"; the lookup and delete rely on this exact casing.
         var providerName = NormalizeProviderName(settings.Service);
@@ -44,7 +44,7 @@ public class DisconnectCommand : Command<DisconnectCommand.Settings>
             AnsiConsole.MarkupLine($"[dim]Disconnecting for project: [blue]{settings.Project}[/][/]");
         }
 
-        var configService = new ProjectConfigService(context_db);
+        var configService = new ProjectConfigService(db);
         // A null or blank project is passed straight through, so the lookup scope is decided by
         // the service.
         var existingConfig = configService.GetIntegrationConfig(providerName, settings.Project);
