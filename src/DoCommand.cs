@@ -76,7 +76,7 @@ public class DoCommand : AsyncCommand<DoCommand.Settings>
         {
             ticket = await CreateTicketFromPromptAsync(settings.Prompt);
             
-            var table = new Panel(
+            var panel = new Panel(
                 new Markup($"[bold]Mode:[/] [yellow]Prompt[/]\n" +
                            $"[bold]Description:[/] {Markup.Escape(ticket.Description)}\n" +
                            $"[bold]Created:[/] {ticket.LastSyncedAt:g}"))
@@ -84,9 +84,9 @@ public class DoCommand : AsyncCommand<DoCommand.Settings>
                 Header = new PanelHeader($"Task: {ticket.ExternalId}"),
                 Border = BoxBorder.Rounded
             };
-            table.Expand();
+            panel.Expand();
 
-            AnsiConsole.Write(table);
+            AnsiConsole.Write(panel);
             AnsiConsole.MarkupLine($"[green]Task created from prompt.[/]");
         }
         else
@@ -223,7 +223,7 @@ public class DoCommand : AsyncCommand<DoCommand.Settings>
             {
                 // Linear is purple, everything else (i.e. Jira) blue.
                 var sourceColor = sourceUsed == "Linear" ? "purple" : "blue";
-                var table = new Panel(
+                var panel = new Panel(
                     new Markup($"[bold]Title:[/] {Markup.Escape(ticket.Title)}\n" +
                                $"[bold]Source:[/] [{sourceColor}]{sourceUsed}[/]\n" +
                                $"[bold]Status:[/] {ticket.Status}\n" +
@@ -238,9 +238,9 @@ public class DoCommand : AsyncCommand<DoCommand.Settings>
                     Header = new PanelHeader($"Ticket: {ticket.ExternalId}"),
                     Border = BoxBorder.Rounded
                 };
-                table.Expand();
+                panel.Expand();
 
-                AnsiConsole.Write(table);
+                AnsiConsole.Write(panel);
                 AnsiConsole.MarkupLine($"[green]Ticket & Context successfully synced locally.[/]");
             }
             else

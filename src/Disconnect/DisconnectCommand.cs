@@ -57,9 +57,9 @@ public class DisconnectCommand : Command<DisconnectCommand.Settings>
             return 1;
         }
 
-        var confirm = !string.IsNullOrWhiteSpace(settings.Project) ? $" for project '{settings.Project}'" : "";
+        var projectSuffix = !string.IsNullOrWhiteSpace(settings.Project) ? $" for project '{settings.Project}'" : "";
         // The confirmation defaults to yes, so pressing Enter proceeds with removal.
-        if (!AnsiConsole.Confirm($"Are you sure you want to disconnect [blue]{providerName}[/]{confirm}?", true))
+        if (!AnsiConsole.Confirm($"Are you sure you want to disconnect [blue]{providerName}[/]{projectSuffix}?", true))
         {
             AnsiConsole.MarkupLine("[yellow]Disconnection cancelled.[/]");
             // Declining is a normal outcome and exits with 0.
