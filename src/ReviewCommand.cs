@@ -58,12 +58,12 @@ public class ReviewCommand : AsyncCommand<ReviewCommand.Settings>
         {
             if (gitHosting == "github")
             {
-                var gitHubService = new Ixbenix.Infrastructure.Services.GitHubService(db);
+                var gitHubService = new GitHubService(db);
                 comments = await gitHubService.GetPRCommentsAsync(repoPath);
             }
             else if (gitHosting == "gitlab")
             {
-                var gitLabService = new Ixbenix.Infrastructure.Services.GitLabService(db);
+                var gitLabService = new GitLabService(db);
                 comments = await gitLabService.GetPRCommentsAsync(repoPath);
             }
             else if (gitHosting == "bitbucket")

@@ -56,9 +56,7 @@ public class ConnectTeamsCommand : AsyncCommand<ConnectTeamsCommand.Settings>
                 // The context lives only inside the spinner callback and is disposed when the test
                 // and the save finish.
                 using var db = new IxbenixDbContext();
-                TeamsService teamsService;
-
-                teamsService = new TeamsService(db);
+                var teamsService = new TeamsService(db);
                 success = await teamsService.TestConnectionAsync(tenantId, clientId, clientSecret);
 
                 if (success)
