@@ -67,7 +67,7 @@ public class LicenseStatusCommand : Command<LicenseStatusCommand.Settings>
             var panel = new Panel(
                 new Markup(
                     $"[bold]Status:[/] [yellow]Trial Period[/]\n" +
-                    $"[bold]Days Remaining:[/] {status.DaysRemaining} of 14\n\n" +
+                    $"[bold]Days Remaining:[/] {status.DaysRemaining} of {LicenseService.TrialDays}\n\n" +
                     $"[grey]Get your license at: https://license-portal.example[/]"))
             {
                 Header = new PanelHeader("License Information"),
